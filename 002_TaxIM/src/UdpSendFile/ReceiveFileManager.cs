@@ -181,7 +181,8 @@ namespace TaxIM.UdpSendFile
         public void ReceiveBuffer(int index,byte[] buffer)
         {
             _fileStream.Position = (Int64)(index * _partSize);
-            _fileStream.BeginWrite(buffer, 0, buffer.Length, EndWrite, index);
+            // Written at once: on Mono, a BeginWrite still under way when Position moves lands in the wrong place.
+            _fileStream.Write(buffer, 0, buffer.Length);
         }
 
         private void EndWrite(IAsyncResult result)
