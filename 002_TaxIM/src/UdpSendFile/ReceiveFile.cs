@@ -174,8 +174,15 @@ namespace TaxIM.UdpSendFile
                 Array.Copy(finishHeaderMessage, 0, finishPacket, 0, Tool.MinWidthDto);
                 Array.Copy(sendByte, 0, finishPacket, Tool.MinWidthDto, sendByte.Length);
                 socket.SendTo(finishPacket, 0, finishPacket.Length, SocketFlags.None, point);
-                //释放资源
-                receiveFileManager.End();
+                //释放资源; a screenshot is shown too
+                if (Tool.CONTROL_CAPTURE.Equals(receiveFileManager.Tag))
+                {
+                    receiveFileManager.EndCapture();
+                }
+                else
+                {
+                    receiveFileManager.End();
+                }
                 //更改界面元素
                 string[] array = new string[] { receiveFileManager.FileName, receiveFileManager.Path };
                 receiveFileManager.CHAT.eventImageCanel(receiveFileManager.UUID, "receivefinished", array);
