@@ -130,11 +130,16 @@ namespace TaxIM
             OpenFileDialog dialog = new OpenFileDialog();
             if (dialog.ShowDialog(this) == DialogResult.OK)
             {
-                SendFileManager manager = new SendFileManager(this, dialog.FileName, _username, Tool.CONTROL_FILE);
-                sendFile = new SendFile(manager);
-                offer(manager);
-                appendLine(string.Format("发送文件 {0}", manager.FileName), SystemColors.GrayText);
+                SendFileTo(dialog.FileName);
             }
+        }
+
+        public void SendFileTo(string path)
+        {
+            SendFileManager manager = new SendFileManager(this, path, _username, Tool.CONTROL_FILE);
+            sendFile = new SendFile(manager);
+            offer(manager);
+            appendLine(string.Format("发送文件 {0}", manager.FileName), SystemColors.GrayText);
         }
 
         /// <summary>
