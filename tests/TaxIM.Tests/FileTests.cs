@@ -1,0 +1,110 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using TaxIM.SocketTools;
+using TaxIM.Tools;
+using TaxIM.UdpSendFile;
+using Xunit;
+
+namespace TaxIM.Tests
+{
+    [Collection("client")]
+    public class FileTests
+    {
+        private ClientFixture client;
+
+        public FileTests(ClientFixture client)
+        {
+            this.client = client;
+            client.RegisterPeer();
+        }
+
+        private static string file(string name, int length)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(path);
+            byte[] data = new byte[length];
+            new Random(length).NextBytes(data);
+            File.WriteAllBytes(Path.Combine(path, name), data);
+            return Path.Combine(path, name);
+        }
+
+        [Fact]
+        public void AFileOfSeveralHundredPartsArrivesByteForByte()
+        {
+            string sent = file("parts.bin", 300 * Tool.PacketSize + 123);
+            Chat sender = client.OnUi(() => MiddleModule.GetChat("peer"));
+            client.OnUi(() => sender.SendFileTo(sent));
+            Chat receiver = client.OnUi(() => MiddleModule.GetChat("tester"));
+            ClientFixture.WaitFor(() => client.History(receiver).Contains("parts.bin 已保存到"));
+            Assert.Equal(File.ReadAllBytes(sent), File.ReadAllBytes(Path.Combine(client.Download, "parts.bin")));
+            Assert.Equal(100, client.OnUi(() => ClientFixture.Find<ProgressBar>(receiver).Value));
+            ClientFixture.WaitFor(() => client.History(sender).Contains("文件发送完毕"));
+        }
+
+        [Fact]
+        public void ADuplicateNameIsSavedAsNameOneDotExtension()
+        {
+            string existing = file("same.txt", 1);
+            ReceiveFileManager manager = new ReceiveFileManager((Chat) null, Guid.NewGuid().ToString(), Path.GetDirectoryName(existing), "same.txt", 1, Tool.PacketSize, 1, "peer");
+            manager.Create();
+            manager.Dispose();
+            Assert.Equal("same(1).txt", manager.FileName);
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(existing), "same(1).txt")));
+        }
+
+        [Fact]
+        public void ACancelInTheMiddleShowsInBothChats()
+        {
+            string sent = file("cancel.bin", 1000 * Tool.PacketSize);
+            Chat sender = client.OnUi(() => MiddleModule.GetChat("peer"));
+            client.OnUi(() => sender.SendFileTo(sent));
+            Thread.Sleep(1000);
+            client.OnUi(() => ClientFixture.Click(sender, "取消发送"));
+            Chat receiver = client.OnUi(() => MiddleModule.GetChat("tester"));
+            ClientFixture.WaitFor(() => client.History(receiver).Contains("对方取消了文件发送"));
+            Assert.Contains("已取消文件发送", client.History(sender));
+            Thread.Sleep(1000);
+            Assert.DoesNotContain("cancel.bin 已保存到", client.History(receiver));
+        }
+
+        [Fact]
+        public void SendMsgSendsTheMapAsXmlWithItsDmAndAClosingCR()
+        {
+            int port = Tool.serverImagePort;
+            using (Socket imageServer = ClientFixture.Listen())
+            {
+                Tool.serverImagePort = ((IPEndPoint) imageServer.LocalEndPoint).Port;
+                try
+                {
+                    Assert.Equal("success", new IMUdpImageMethod().SendMsg(new Hashtable { { Tool.KEY_MSG, "hello" } }, IMUdpTools.SocketBind(), "07"));
+                    byte[] buffer = new byte[4096];
+                    string text = Encoding.UTF8.GetString(buffer, 0, imageServer.Receive(buffer));
+                    Assert.EndsWith("\r", text);
+                    XmlDocument doc = new XmlDocument();
+                    doc.LoadXml(text);
+                    Assert.Equal("07", doc.DocumentElement.GetAttribute("dm"));
+                    Assert.Equal("hello", doc.DocumentElement[Tool.KEY_MSG].InnerText);
+                }
+                finally
+                {
+                    Tool.serverImagePort = port;
+                }
+            }
+        }
+
+        [Fact]
+        public void SendMsgAnswersTheErrorWhenSendingFails()
+        {
+            Socket closed = IMUdpTools.SocketBind();
+            closed.Close();
+            Assert.NotEqual("success", new IMUdpImageMethod().SendMsg(new Hashtable { { Tool.KEY_MSG, "hello" } }, closed, "07"));
+        }
+    }
+}
