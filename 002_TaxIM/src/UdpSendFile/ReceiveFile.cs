@@ -96,6 +96,10 @@ namespace TaxIM.UdpSendFile
                     repeatFile();
                 }
             }
+            catch (ThreadAbortException)
+            {
+                //Dispose stopped the receive; nothing to report
+            }
             catch (TimeoutException ex)
             {
                 //超时异常处理
@@ -302,17 +306,24 @@ namespace TaxIM.UdpSendFile
 
         public void Dispose()
         {
-            receiveFileManager.Dispose();
-            receiveFileManager = null;
-            if (packetThread != null)
+            //The threads stop first, so that none of them reads the manager after it is gone
+            try
             {
-                packetThread.Abort();
-                packetThread = null;
+                if (packetThread != null)
+                {
+                    packetThread.Abort();
+                    packetThread = null;
+                }
+                if (receiveThread != null)
+                {
+                    receiveThread.Abort();
+                    receiveThread = null;
+                }
             }
-            if (receiveThread != null)
+            finally
             {
-                receiveThread.Abort();
-                receiveThread = null;
+                receiveFileManager.Dispose();
+                receiveFileManager = null;
             }
         }
 

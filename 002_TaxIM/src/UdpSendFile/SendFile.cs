@@ -279,15 +279,22 @@ namespace TaxIM.UdpSendFile
             if (Tool.SendFileManagerList.TryGetValue(SendFileManager.UUID, out manager))
             {
                 Tool.SendFileManagerList.Remove(SendFileManager.UUID);
-                manager.Dispose();
-                manager = null;
-                if (sendFileThread != null)
+                //The threads stop first, so that none of them sends on the closed socket
+                try
                 {
-                    sendFileThread.Abort();
+                    if (sendFileThread != null)
+                    {
+                        sendFileThread.Abort();
+                    }
+                    if (receiveThread != null)
+                    {
+                        receiveThread.Abort();
+                    }
                 }
-                if (receiveThread != null)
+                finally
                 {
-                    receiveThread.Abort();
+                    manager.Dispose();
+                    manager = null;
                 }
             }
         }
