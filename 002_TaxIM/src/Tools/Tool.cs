@@ -87,7 +87,8 @@ namespace TaxIM.Tools
             serverImageIp = settings["serverImageIp"];
             serverImagePort = int.Parse(settings["serverImagePort"]);
             vtype = settings["vtype"];
-            downloadPath = settings["downloadPath"];
+            // A full path: under Mono, File.Exists misses a relative one written with backslashes.
+            downloadPath = System.IO.Path.GetFullPath(settings["downloadPath"]);
             localUser = new IMUserItem(settings["username"], settings["ipAddress"], int.Parse(settings["listenerPort"]));
         }
 
