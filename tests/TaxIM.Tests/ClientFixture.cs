@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -23,11 +24,15 @@ namespace TaxIM.Tests
     /// </summary>
     public class ClientFixture : IDisposable
     {
-        public readonly string Download = Path.Combine(Path.GetTempPath(), "taxim-" + Guid.NewGuid());
+        private static readonly string downloadPath = "download-" + Guid.NewGuid();
+        public readonly string Download = Path.GetFullPath(downloadPath);
         public readonly int ListenerPort;
+        // The test host keeps running when a thread dies, where the program would end.
+        public readonly List<object> Crashes = new List<object>();
 
         public ClientFixture()
         {
+            AppDomain.CurrentDomain.UnhandledException += (sender, e) => Crashes.Add(e.ExceptionObject);
             ImServer server = new ImServer(new IPEndPoint(IPAddress.Loopback, 0));
             ImageServer imageServer = new ImageServer(new IPEndPoint(IPAddress.Loopback, 0));
             using (Socket free = Listen())
@@ -35,7 +40,7 @@ namespace TaxIM.Tests
                 ListenerPort = ((IPEndPoint) free.LocalEndPoint).Port;
             }
             string[] args = { "serverIp=127.0.0.1", "serverPort=" + server.Port, "serverImageIp=127.0.0.1", "serverImagePort=" + imageServer.Port,
-                "username=tester", "ipAddress=127.0.0.1", "listenerPort=" + ListenerPort, "vtype=1", "downloadPath=" + Download };
+                "username=tester", "ipAddress=127.0.0.1", "listenerPort=" + ListenerPort, "vtype=1", "downloadPath=" + downloadPath };
             Thread ui = new Thread(() => Program.Main(args));
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();

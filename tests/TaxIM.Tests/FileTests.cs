@@ -49,14 +49,16 @@ namespace TaxIM.Tests
         }
 
         [Fact]
-        public void ADuplicateNameIsSavedAsNameOneDotExtension()
+        public void ASecondFileOfTheSameNameIsSavedAsNameOneDotExtension()
         {
-            string existing = file("same.txt", 1);
-            ReceiveFileManager manager = new ReceiveFileManager((Chat) null, Guid.NewGuid().ToString(), Path.GetDirectoryName(existing), "same.txt", 1, Tool.PacketSize, 1, "peer");
-            manager.Create();
-            manager.Dispose();
-            Assert.Equal("same(1).txt", manager.FileName);
-            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(existing), "same(1).txt")));
+            string sent = file("same.txt", 10);
+            Chat sender = client.OnUi(() => MiddleModule.GetChat("peer"));
+            Chat receiver = client.OnUi(() => MiddleModule.GetChat("tester"));
+            client.OnUi(() => sender.SendFileTo(sent));
+            ClientFixture.WaitFor(() => client.History(receiver).Contains("same.txt 已保存到"));
+            client.OnUi(() => sender.SendFileTo(sent));
+            ClientFixture.WaitFor(() => client.History(receiver).Contains("same(1).txt 已保存到"));
+            Assert.Equal(File.ReadAllBytes(sent), File.ReadAllBytes(Path.Combine(client.Download, "same(1).txt")));
         }
 
         [Fact]
@@ -72,6 +74,7 @@ namespace TaxIM.Tests
             Assert.Contains("已取消文件发送", client.History(sender));
             Thread.Sleep(1000);
             Assert.DoesNotContain("cancel.bin 已保存到", client.History(receiver));
+            Assert.Empty(client.Crashes);
         }
 
         [Fact]
