@@ -81,15 +81,17 @@ namespace TaxIM.SocketTools
 		}
 
 		/// <summary>
-		/// Stops the sockets first and then aborts both threads. Any exception is ignored.
+		/// Aborts both threads first and then stops the sockets: under Mono a closed socket reads as
+		/// a receive time-out, which the listener would take for a lost server. Any exception is
+		/// ignored.
 		/// </summary>
 		public void serviceStop()
 		{
 			try
 			{
-				IMUdpTools.socketStop();
 				this.listenerThread.Abort();
 				this.heartBeatThread.Abort();
+				IMUdpTools.socketStop();
 			}
 			catch
 			{
