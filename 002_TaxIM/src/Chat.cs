@@ -101,7 +101,7 @@ namespace TaxIM
             appendLine(message.Author + " " + DateTime.Now.ToLongTimeString(), SystemColors.GrayText);
             history.SelectionFont = new Font(input.Font.FontFamily, message.FontSize);
             appendLine(message.MsgContext, message.FontColor);
-            history.SelectionFont = input.Font;
+            history.SelectionFont = history.Font;
         }
 
         private void appendLine(string text, Color color)
