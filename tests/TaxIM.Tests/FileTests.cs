@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
+using TaxIM.Bean;
 using TaxIM.SocketTools;
 using TaxIM.Tools;
 using TaxIM.UdpSendFile;
@@ -99,6 +100,19 @@ namespace TaxIM.Tests
                 {
                     Tool.serverImagePort = port;
                 }
+            }
+        }
+
+        [Fact]
+        public void StartListenerTakesOneDatagramFromTheBeansSocket()
+        {
+            using (Socket socket = ClientFixture.Listen())
+            {
+                socket.SendTo(new byte[3], socket.LocalEndPoint);
+                socket.SendTo(new byte[5], socket.LocalEndPoint);
+                ClientFixture.WaitFor(() => socket.Available == 3);
+                new IMUdpImageMethod().startListener(new FileReceiveBean(socket, null, null, null, null, null, null, null));
+                ClientFixture.WaitFor(() => socket.Available == 5);
             }
         }
 
