@@ -21,7 +21,7 @@ namespace TaxIM.SocketTools
 			{
 				count = socket.ReceiveFrom(buffer, ref remote);
 			}
-			catch (SocketException exception) when (exception.SocketErrorCode == SocketError.TimedOut || exception.SocketErrorCode == SocketError.WouldBlock)
+			catch (SocketException exception) when (exception.SocketErrorCode == SocketError.TimedOut)
 			{
 				throw new TimeoutException(exception.Message, exception);
 			}
