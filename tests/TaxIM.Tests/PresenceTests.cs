@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using TaxIM.SocketTools;
 using TaxIM.Tools;
 using Xunit;
@@ -63,12 +65,15 @@ namespace TaxIM.Tests
         }
 
         [Fact]
-        public void ASilentListenerSocketEndsInATimeoutException()
+        public void ASilentSocketEndsInATimeoutExceptionWhileGarbageIsCollected()
         {
             using (Socket socket = ClientFixture.Listen())
+            using (Timer collect = new Timer(state => GC.Collect(), null, 0, 50))
             {
-                socket.ReceiveTimeout = 200;
-                Assert.Throws<TimeoutException>(() => IMUdpReceive.ReceiveVarData2Map(socket));
+                socket.ReceiveTimeout = 500;
+                Task<Exception> receive = Task.Run(() => Record.Exception(() => IMUdpReceive.ReceiveVarData2Map(socket)));
+                Assert.True(receive.Wait(5000), "the receive time-out never came");
+                Assert.IsType<TimeoutException>(receive.Result);
             }
         }
 
