@@ -62,6 +62,59 @@ namespace TaxIM.Tests
             Assert.Equal(File.ReadAllBytes(sent), File.ReadAllBytes(Path.Combine(client.Download, "same(1).txt")));
         }
 
+        /// <summary>
+        /// Runs action with the image server replaced by a socket of the test's own.
+        /// </summary>
+        private static void withRelay(Action<Socket> action)
+        {
+            int port = Tool.serverImagePort;
+            using (Socket relay = ClientFixture.Listen())
+            {
+                Tool.serverImagePort = ((IPEndPoint) relay.LocalEndPoint).Port;
+                try
+                {
+                    action(relay);
+                }
+                finally
+                {
+                    Tool.serverImagePort = port;
+                }
+            }
+        }
+
+        private static string header(string uuid, string code, int packet)
+        {
+            return uuid + code + packet.ToString().PadLeft(Tool.ReceiveInterval, '0');
+        }
+
+        [Fact]
+        public void SendersThatGetNoReceiptsStopBothTheirThreads()
+        {
+            withRelay(relay =>
+            {
+                Chat chat = client.OnUi(() => MiddleModule.GetChat("silent"));
+                SendFileManager[] managers = { new SendFileManager(chat, file("a.bin", 101 * Tool.PacketSize), "silent", Tool.CONTROL_FILE), new SendFileManager(chat, file("b.png", 101 * Tool.PacketSize), "silent", Tool.CONTROL_CAPTURE) };
+                new SendFile(managers[0]);
+                new SendCaptrue(managers[1]);
+                byte[] buffer = new byte[0x10000];
+                for (int started = 0; started < 2; )
+                {
+                    EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                    string text = Encoding.UTF8.GetString(buffer, 0, relay.ReceiveFrom(buffer, ref from));
+                    if (text.Substring(Tool.UUIDLength, Tool.JYByteLength) == Tool.StartSend)
+                    {
+                        relay.SendTo(Encoding.UTF8.GetBytes(header(text.Substring(0, Tool.UUIDLength), Tool.ToSenderJY, 0)), from);
+                        started++;
+                    }
+                }
+                ClientFixture.WaitFor(() => !Tool.SendFileManagerList.ContainsKey(managers[0].UUID) && !Tool.SendFileManagerList.ContainsKey(managers[1].UUID));
+            });
+            // A receive thread left running on the closed socket would keep a processor busy.
+            TimeSpan before = System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime;
+            Thread.Sleep(1000);
+            Assert.True(System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime - before < TimeSpan.FromMilliseconds(500));
+        }
+
         [Fact]
         public void ACancelInTheMiddleShowsInBothChats()
         {

@@ -256,13 +256,14 @@ namespace TaxIM.UdpSendFile
                 Tool.SendFileManagerList.Remove(SendFileManager.UUID);
                 manager.Dispose();
                 manager = null;
-                if (sendFileThread != null)
-                {
-                    sendFileThread.Abort();
-                }
+                //the receive thread first: Dispose may run on the send thread, which its own Abort ends at once
                 if (receiveThread != null)
                 {
                     receiveThread.Abort();
+                }
+                if (sendFileThread != null)
+                {
+                    sendFileThread.Abort();
                 }
             }
         }

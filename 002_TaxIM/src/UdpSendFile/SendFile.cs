@@ -279,16 +279,17 @@ namespace TaxIM.UdpSendFile
             if (Tool.SendFileManagerList.TryGetValue(SendFileManager.UUID, out manager))
             {
                 Tool.SendFileManagerList.Remove(SendFileManager.UUID);
-                //The threads stop first, so that none of them sends on the closed socket
+                //The threads stop first, so that none of them sends on the closed socket; the receive
+                //thread first, as Dispose may run on the send thread, which its own Abort ends at once
                 try
                 {
-                    if (sendFileThread != null)
-                    {
-                        sendFileThread.Abort();
-                    }
                     if (receiveThread != null)
                     {
                         receiveThread.Abort();
+                    }
+                    if (sendFileThread != null)
+                    {
+                        sendFileThread.Abort();
                     }
                 }
                 finally
