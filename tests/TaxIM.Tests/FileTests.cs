@@ -116,6 +116,40 @@ namespace TaxIM.Tests
         }
 
         [Fact]
+        public void PacketsStillQueuedAtSendFinishAreNotAskedForAgain()
+        {
+            withRelay(relay =>
+            {
+                byte[] data = new byte[12 * Tool.PacketSize];
+                new Random(12).NextBytes(data);
+                string uuid = Guid.NewGuid().ToString();
+                Chat chat = client.OnUi(() => MiddleModule.GetChat("burst"));
+                new ReceiveFile(new ReceiveFileManager(chat, uuid, client.Download, "burst.bin", 12, Tool.PacketSize, data.Length, "burst"));
+                EndPoint receiver = new IPEndPoint(IPAddress.Any, 0);
+                byte[] buffer = new byte[0x10000];
+                relay.ReceiveFrom(buffer, ref receiver);
+                relay.SendTo(Encoding.UTF8.GetBytes(header(uuid, Tool.ToReceiverJY, 0)), receiver);
+                for (int i = 0; i < 12; i++)
+                {
+                    byte[] packet = Encoding.UTF8.GetBytes(header(uuid, Tool.ToReceiver, i));
+                    Array.Resize(ref packet, Tool.MinWidthDto + Tool.PacketSize);
+                    Array.Copy(data, i * Tool.PacketSize, packet, Tool.MinWidthDto, Tool.PacketSize);
+                    relay.SendTo(packet, receiver);
+                }
+                relay.SendTo(Encoding.UTF8.GetBytes(header(uuid, Tool.ToReceiver, 0) + "sendfinish"), receiver);
+                string answer;
+                do
+                {
+                    answer = Encoding.UTF8.GetString(buffer, 0, relay.Receive(buffer));
+                    Assert.DoesNotContain("reSend", answer);
+                }
+                while (!answer.EndsWith("receivefinished"));
+                ClientFixture.WaitFor(() => client.History(chat).Contains("burst.bin 已保存到"));
+                Assert.Equal(data, File.ReadAllBytes(Path.Combine(client.Download, "burst.bin")));
+            });
+        }
+
+        [Fact]
         public void ACancelInTheMiddleShowsInBothChats()
         {
             string sent = file("cancel.bin", 1000 * Tool.PacketSize);

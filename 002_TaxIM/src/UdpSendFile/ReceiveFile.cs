@@ -78,7 +78,10 @@ namespace TaxIM.UdpSendFile
                             }
                             if (receiveByte2 != null)
                             {
-                                byteList.Add(receiveByte2);
+                                lock (byteList)
+                                {
+                                    byteList.Add(receiveByte2);
+                                }
                             }
                         }
                     }
@@ -86,7 +89,11 @@ namespace TaxIM.UdpSendFile
                     {
                     }
                 }
-                //判断是否需要重新接收
+                //判断是否需要重新接收，先等封装线程处理完已收到的包
+                while (byteList.Count > 0 && packetThread != null && packetThread.IsAlive)
+                {
+                    Thread.Sleep(10);
+                }
                 if (jyList.Count == 0)
                 {
                     isContinue = false;
@@ -132,7 +139,11 @@ namespace TaxIM.UdpSendFile
                     }
                     for (int i = 0; i < byteList.Count; i++)
                     {
-                        byte[] thisByte = byteList[i];
+                        byte[] thisByte;
+                        lock (byteList)
+                        {
+                            thisByte = byteList[i];
+                        }
                         if (thisByte != null)
                         {
                             //获得字节头部信息
@@ -165,7 +176,10 @@ namespace TaxIM.UdpSendFile
                                 Array.Copy(finishbytes, 0, remarkPacket, Tool.MinWidthDto, finishbytes.Length);
                                 //发送回执
                                 socket.SendTo(remarkPacket, 0, remarkPacket.Length, SocketFlags.None, point);
-                                byteList.Remove(thisByte);
+                                lock (byteList)
+                                {
+                                    byteList.Remove(thisByte);
+                                }
                             }
                         }
                     }
@@ -238,13 +252,20 @@ namespace TaxIM.UdpSendFile
                         {
                             break;
                         }
-                        byteList.Add(receiveByte2);
+                        lock (byteList)
+                        {
+                            byteList.Add(receiveByte2);
+                        }
                     }
                 }
                 catch
                 {
                 }
-                //判断是否需要重新接收文件
+                //判断是否需要重新接收文件，先等封装线程处理完已收到的包
+                while (byteList.Count > 0 && packetThread != null && packetThread.IsAlive)
+                {
+                    Thread.Sleep(10);
+                }
                 if (reIndex <= 5)
                 {
                     if (jyList.Count == 0)
