@@ -62,6 +62,21 @@ namespace TaxIM.Tests
             Assert.Equal(File.ReadAllBytes(sent), File.ReadAllBytes(Path.Combine(client.Download, "same(1).txt")));
         }
 
+        [Fact]
+        public void AFileWithoutAnExtensionAndAnEmptyFileAreSavedToo()
+        {
+            string noext = file("noext", 10), empty = file("empty.txt", 0);
+            Chat sender = client.OnUi(() => MiddleModule.GetChat("peer"));
+            Chat receiver = client.OnUi(() => MiddleModule.GetChat("tester"));
+            client.OnUi(() => sender.SendFileTo(noext));
+            ClientFixture.WaitFor(() => client.History(receiver).Contains("noext 已保存到"));
+            client.OnUi(() => sender.SendFileTo(noext));
+            client.OnUi(() => sender.SendFileTo(empty));
+            ClientFixture.WaitFor(() => client.History(receiver).Contains("noext(1) 已保存到") && client.History(receiver).Contains("empty.txt 已保存到"));
+            Assert.Equal(File.ReadAllBytes(noext), File.ReadAllBytes(Path.Combine(client.Download, "noext(1)")));
+            Assert.Empty(File.ReadAllBytes(Path.Combine(client.Download, "empty.txt")));
+        }
+
         /// <summary>
         /// Runs action with the image server replaced by a socket of the test's own.
         /// </summary>

@@ -158,8 +158,9 @@ namespace TaxIM.UdpSendFile
             _fileName = System.IO.Path.GetFileName(_fileName);
             //生成两个变量，开始处理重名文件
             int index = FileName.LastIndexOf(".");
-            string shortFileName = FileName.Substring(0, index);
-            string endFileName = FileName.Substring(index + 1, _fileName.Length - index - 1);
+            //没有扩展名时，重名文件为 名称(1)
+            string shortFileName = index < 0 ? FileName : FileName.Substring(0, index);
+            string endFileName = index < 0 ? "" : FileName.Substring(index);
             int count = 0;
             while (true)
             {
@@ -168,10 +169,10 @@ namespace TaxIM.UdpSendFile
                 {
                     break;
                 }
-                _fileName = shortFileName + "(" + count + ")." + endFileName;
+                _fileName = shortFileName + "(" + count + ")" + endFileName;
             }
             _tempFileName = string.Format("{0}\\{1}", _path, _fileName);
-            _fileStream = new FileStream(_tempFileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, (int)_length, true);
+            _fileStream = new FileStream(_tempFileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, _partSize, true);
         }
 
         /// <summary>
