@@ -77,6 +77,14 @@ namespace TaxIM.Tests
             Assert.Empty(File.ReadAllBytes(Path.Combine(client.Download, "empty.txt")));
         }
 
+        [Fact]
+        public void ASendThatTheRelayNeverPairsEndsWithTheInterruptedNotice()
+        {
+            Chat sender = client.OnUi(() => MiddleModule.GetChat("nobody"));
+            client.OnUi(() => sender.SendFileTo(file("unpaired.txt", 10)));
+            ClientFixture.WaitFor(() => client.History(sender).Contains("文件 unpaired.txt 传输中断"));
+        }
+
         /// <summary>
         /// Runs action with the image server replaced by a socket of the test's own.
         /// </summary>

@@ -71,7 +71,16 @@ namespace TaxIM.UdpSendFile
             if (CanSend(SendFileManager))
             {
                 Tool.SendFileManagerList.Add(SendFileManager.UUID, SendFileManager);
-                Send();
+                try
+                {
+                    Send();
+                }
+                catch (SocketException)
+                {
+                    //图片服务器或接收端没有应答
+                    SendFileManager.chat.eventImageCanel(SendFileManager.UUID, "receiveexception", string.Format("由于网络问题或对方已下线，文件 {0} 传输中断。", SendFileManager.FileName));
+                    Dispose();
+                }
             }
             else
             {

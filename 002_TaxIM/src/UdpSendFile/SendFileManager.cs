@@ -39,6 +39,7 @@ namespace TaxIM.UdpSendFile
                 if (_socket == null)
                 {
                     _socket = IMUdpTools.SocketBind();
+                    _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, Tool.fileTimeOut);
                 }
                 return _socket;
             }
