@@ -2,6 +2,7 @@ namespace TaxIM.Remote
 {
 	using System;
 	using System.Drawing;
+	using System.Drawing.Imaging;
 	using System.Windows.Forms;
 
 	internal class RemoteTools
@@ -22,9 +23,9 @@ namespace TaxIM.Remote
 				{
 					graphics.CopyFromScreen(0, 0, 0, 0, new Size(width, height));
 				}
-				image.Save(@"C:\Documents and Settings\Administrator\桌面\screen\" + i + ".gif");
+				image.Save(@"C:\Documents and Settings\Administrator\桌面\screen\" + i + ".gif", ImageFormat.Gif);
 				image.Dispose();
-				System.Console.WriteLine(now - DateTime.Now);
+				System.Console.WriteLine(DateTime.Now - now);
 			}
 		}
 	}

@@ -18,7 +18,7 @@ namespace TaxIM.UdpSendFile
         private Thread packetThread;
         private ReceiveFileManager receiveFileManager;
         private List<String> jyList;
-        private int total;
+        private long total;
         private bool isContinue = true;
         private List<byte[]> byteList = new List<byte[]>();
         private int reIndex;
@@ -161,11 +161,11 @@ namespace TaxIM.UdpSendFile
                                 receiveFileManager.ReceiveBuffer(int.Parse(receivePacketNumber), middleArray);
                                 jyList.Remove(receivePacketNumber);
                                 total += middleArray.Length;
-                                if (total > (int)receiveFileManager.Length)
+                                if (total > receiveFileManager.Length)
                                 {
-                                    total = (int)receiveFileManager.Length;
+                                    total = receiveFileManager.Length;
                                 }
-                                int zhbl = (int)((long)total * 100 / (int)receiveFileManager.Length);
+                                int zhbl = (int)(total * 100 / receiveFileManager.Length);
                                 receiveFileManager.CHAT.eventScrollHandle(receiveFileManager.UUID, zhbl);
                                 //给收到的字节回执
                                 byte[] remarkHeaderByteMessage = packetHeader(receiveFileManager.UUID, Tool.ToSender, receivePacketNumber);

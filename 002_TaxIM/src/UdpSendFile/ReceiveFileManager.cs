@@ -181,7 +181,7 @@ namespace TaxIM.UdpSendFile
         /// <param name="buffer">数据</param>
         public void ReceiveBuffer(int index,byte[] buffer)
         {
-            _fileStream.Position = (Int64)(index * _partSize);
+            _fileStream.Position = (Int64)index * _partSize;
             // Written at once: on Mono, a BeginWrite still under way when Position moves lands in the wrong place.
             _fileStream.Write(buffer, 0, buffer.Length);
         }

@@ -105,7 +105,7 @@ namespace TaxIM.UdpSendFile
             string byteRemark = Encoding.UTF8.GetString(receiveByte, 0, receiveByteLength);
             string UUID = byteRemark.Substring(0, Tool.UUIDLength);
             string jy = byteRemark.Substring(Tool.UUIDLength, Tool.JYByteLength);
-            int syjdt = 0;
+            long syjdt = 0;
             if (UUID.Equals(uuid) && jy.Equals(Tool.ToSenderJY))
             {
                 //启动回执接收线程
@@ -121,7 +121,7 @@ namespace TaxIM.UdpSendFile
                     byte[] sendByte = packetStream(packetByte, readFileObject.Buffer);
                     socket.SendTo(sendByte, 0, sendByte.Length, SocketFlags.None, point);
                     syjdt += readFileObject.Buffer.Length;
-                    int zhbl = (int)((long)syjdt * 100 / (int)SendFileManager.Length);
+                    int zhbl = (int)(syjdt * 100 / SendFileManager.Length);
                     SendFileManager.chat.eventScrollHandle(uuid, zhbl);
                     if (i % 100 == 0 && i != 0)
                     {
