@@ -78,14 +78,14 @@ namespace TaxIM.Tests
         }
 
         [Fact]
-        public void RandomControlIsFreeOnlyFromGetIntanceToDispose()
+        public void RandomControlIsFreeOnlyFromGetInstanceToDispose()
         {
-            IMRandomControl control = IMRandomControl.getIntance;
+            IMRandomControl control = IMRandomControl.getInstance;
             Assert.True(IMRandomControl.CanControl());
             Assert.Equal("", control.UserName);
             control.Dispose();
             Assert.False(IMRandomControl.CanControl());
-            Assert.NotSame(control, IMRandomControl.getIntance);
+            Assert.NotSame(control, IMRandomControl.getInstance);
         }
     }
 }

@@ -6,36 +6,27 @@ namespace TaxIM.SocketTools
 	public class IMRandomControl
 	{
 		private static string _username = "";
-		private static IMRandomControl intance;
+		private static IMRandomControl instance;
 
 		private IMRandomControl()
 		{
 		}
 
 		/// <summary>
-		/// True only after getIntance has created the instance and while UserName is still empty.
+		/// True only after getInstance has created the instance and while UserName is still empty.
 		/// </summary>
 		public static bool CanControl()
 		{
-			bool flag = false;
-			if ((intance != null) && _username.Equals(""))
-			{
-				flag = true;
-			}
-			else
-			{
-				flag = false;
-			}
-			return flag;
+			return (instance != null) && _username.Equals("");
 		}
 
 		/// <summary>
-		/// Clears the shared state, so the next getIntance builds a new instance.
+		/// Clears the shared state, so the next getInstance builds a new instance.
 		/// </summary>
 		public void Dispose()
 		{
 			_username = "";
-			intance = null;
+			instance = null;
 		}
 
 		public string UserName
@@ -46,15 +37,15 @@ namespace TaxIM.SocketTools
 			}
 		}
 
-		public static IMRandomControl getIntance
+		public static IMRandomControl getInstance
 		{
 			get
 			{
-				if (intance == null)
+				if (instance == null)
 				{
-					intance = new IMRandomControl();
+					instance = new IMRandomControl();
 				}
-				return intance;
+				return instance;
 			}
 		}
 	}

@@ -99,7 +99,7 @@ namespace TaxIM.SocketTools
 					string username = item2.username;
 					this.SendMsg(username);
 				}
-				IMRandomControl randomControl = IMRandomControl.getIntance;
+				IMRandomControl randomControl = IMRandomControl.getInstance;
 				// Only the static reference is cleared. This object still runs WaitResult, and
 				// CanControl reports true again.
 				this.Dispose();
