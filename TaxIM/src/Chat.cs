@@ -158,7 +158,7 @@ namespace TaxIM
                 image.Save(path, ImageFormat.Png);
             }
             SendFileManager manager = new SendFileManager(this, path, _username, Tool.CONTROL_CAPTURE);
-            new SendCaptrue(manager);
+            new SendCapture(manager);
             offer(manager);
         }
 

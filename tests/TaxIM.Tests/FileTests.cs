@@ -118,7 +118,7 @@ namespace TaxIM.Tests
                 Chat chat = client.OnUi(() => MiddleModule.GetChat("silent"));
                 SendFileManager[] managers = { new SendFileManager(chat, file("a.bin", 101 * Tool.PacketSize), "silent", Tool.CONTROL_FILE), new SendFileManager(chat, file("b.png", 101 * Tool.PacketSize), "silent", Tool.CONTROL_CAPTURE) };
                 new SendFile(managers[0]);
-                new SendCaptrue(managers[1]);
+                new SendCapture(managers[1]);
                 byte[] buffer = new byte[0x10000];
                 for (int started = 0; started < 2; )
                 {

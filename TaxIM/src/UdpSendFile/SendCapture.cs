@@ -14,7 +14,7 @@ namespace TaxIM.UdpSendFile
     /// <summary>
     /// 截图发送
     /// </summary>
-    public class SendCaptrue : IDisposable
+    public class SendCapture : IDisposable
     {
         private bool _isContinue = false;
         private Thread sendFileThread;
@@ -23,7 +23,7 @@ namespace TaxIM.UdpSendFile
         private int lastIndex;
         private int nextIndex;
 
-        public SendCaptrue(SendFileManager sendFileManager)
+        public SendCapture(SendFileManager sendFileManager)
         {
             _sendFileManager = sendFileManager;
             ThreadStart start = new ThreadStart(StartSendFile);
