@@ -175,11 +175,11 @@ namespace TaxIM
         /// "receiveexception" (data: the text) or "canel" (data: the text, or none when this side
         /// cancelled).
         /// </summary>
-        public void eventImageCanel(string uuid, string kind, object data)
+        public void eventImageCancel(string uuid, string kind, object data)
         {
             if (InvokeRequired)
             {
-                BeginInvoke(new Action<string, string, object>(eventImageCanel), uuid, kind, data);
+                BeginInvoke(new Action<string, string, object>(eventImageCancel), uuid, kind, data);
                 return;
             }
             string[] file = data as string[];

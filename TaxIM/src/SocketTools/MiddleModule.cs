@@ -59,7 +59,7 @@ namespace TaxIM.SocketTools
 							// the receive had finished and was disposed already
 						}
 					}
-					GetChat(from).eventImageCanel(msg, "canel", "对方取消了文件发送。");
+					GetChat(from).eventImageCancel(msg, "canel", "对方取消了文件发送。");
 					break;
 			}
 		}

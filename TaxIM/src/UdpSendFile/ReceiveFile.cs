@@ -110,12 +110,12 @@ namespace TaxIM.UdpSendFile
             catch (TimeoutException ex)
             {
                 //超时异常处理
-                receiveFileManager.CHAT.eventImageCanel(receiveFileManager.UUID, "receiveexception", ex.Message);
+                receiveFileManager.CHAT.eventImageCancel(receiveFileManager.UUID, "receiveexception", ex.Message);
             }
             catch (Exception ex)
             {
                 //其他异常处理
-                receiveFileManager.CHAT.eventImageCanel(receiveFileManager.UUID, "receiveexception", ex.Message);
+                receiveFileManager.CHAT.eventImageCancel(receiveFileManager.UUID, "receiveexception", ex.Message);
             }
         }
 
@@ -203,7 +203,7 @@ namespace TaxIM.UdpSendFile
                 }
                 //更改界面元素
                 string[] array = new string[] { receiveFileManager.FileName, receiveFileManager.Path };
-                receiveFileManager.CHAT.eventImageCanel(receiveFileManager.UUID, "receivefinished", array);
+                receiveFileManager.CHAT.eventImageCancel(receiveFileManager.UUID, "receivefinished", array);
                 Dispose();
             }
             catch
@@ -280,7 +280,7 @@ namespace TaxIM.UdpSendFile
                 else
                 {
                     //执行超时操作
-                    receiveFileManager.CHAT.eventImageCanel(receiveFileManager.UUID, "receiveexception", string.Format("由于网络问题或对方已下线，文件 {0} 传输中断。", receiveFileManager.FileName));
+                    receiveFileManager.CHAT.eventImageCancel(receiveFileManager.UUID, "receiveexception", string.Format("由于网络问题或对方已下线，文件 {0} 传输中断。", receiveFileManager.FileName));
                     Dispose();
                 }
             }

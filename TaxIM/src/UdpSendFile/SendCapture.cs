@@ -78,7 +78,7 @@ namespace TaxIM.UdpSendFile
                 catch (SocketException)
                 {
                     //图片服务器或接收端没有应答
-                    SendFileManager.chat.eventImageCanel(SendFileManager.UUID, "receiveexception", string.Format("由于网络问题或对方已下线，文件 {0} 传输中断。", SendFileManager.FileName));
+                    SendFileManager.chat.eventImageCancel(SendFileManager.UUID, "receiveexception", string.Format("由于网络问题或对方已下线，文件 {0} 传输中断。", SendFileManager.FileName));
                     Dispose();
                 }
             }

@@ -79,7 +79,7 @@ namespace TaxIM.UdpSendFile
                 catch (SocketException)
                 {
                     //图片服务器或接收端没有应答
-                    SendFileManager.chat.eventImageCanel(SendFileManager.UUID, "receiveexception", string.Format("由于网络问题或对方已下线，文件 {0} 传输中断。", SendFileManager.FileName));
+                    SendFileManager.chat.eventImageCancel(SendFileManager.UUID, "receiveexception", string.Format("由于网络问题或对方已下线，文件 {0} 传输中断。", SendFileManager.FileName));
                     Dispose();
                 }
             }
@@ -136,7 +136,7 @@ namespace TaxIM.UdpSendFile
                             }
                             if (j >= 1)
                             {
-                                SendFileManager.chat.eventImageCanel(SendFileManager.UUID, "receiveexception", string.Format("由于网络问题或对方已下线，文件 {0} 传输中断。", SendFileManager.FileName));
+                                SendFileManager.chat.eventImageCancel(SendFileManager.UUID, "receiveexception", string.Format("由于网络问题或对方已下线，文件 {0} 传输中断。", SendFileManager.FileName));
                                 Dispose();
                                 break;
                             }
@@ -208,7 +208,7 @@ namespace TaxIM.UdpSendFile
                     else if (finishRemark.Equals("receivefinished"))
                     {
                         //更改界面元素
-                        SendFileManager.chat.eventImageCanel(SendFileManager.UUID, "sendfinish", null);
+                        SendFileManager.chat.eventImageCancel(SendFileManager.UUID, "sendfinish", null);
                         Dispose();
                     }
                     else if (finishRemark.IndexOf("reSend") != -1)
@@ -276,7 +276,7 @@ namespace TaxIM.UdpSendFile
             thisH.Add(Tool.KEY_CLIENTDM, Tool.CLIENT_CANCELIMG);
             SendBean thisSendBean = new SendBean(thisH, IMUdpTools.getServerSocket, Tool.WJCS);
             IMUdpSend thisSend = new IMUdpSend(thisSendBean);
-            SendFileManager.chat.eventImageCanel(_sendFileManager.UUID, "canel", null);
+            SendFileManager.chat.eventImageCancel(_sendFileManager.UUID, "canel", null);
         }
 
         /// <summary>
