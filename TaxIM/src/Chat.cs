@@ -77,7 +77,7 @@ namespace TaxIM
         {
             map.Add(Tool.KEY_CONTROL, control);
             map.Add(Tool.KEY_TO, _username);
-            map.Add(Tool.KEY_FORM, Tool.localUser.username);
+            map.Add(Tool.KEY_FROM, Tool.localUser.username);
             map.Add(Tool.KEY_CLIENTDM, clientDm);
             new IMUdpSend(new SendBean(map, IMUdpTools.getServerSocket, Tool.WJCS));
         }

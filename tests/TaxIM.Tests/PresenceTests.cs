@@ -55,9 +55,9 @@ namespace TaxIM.Tests
             foreach (Socket socket in staff)
             {
                 Hashtable request = IMUdpReceive.ReceiveVarData2Map(socket);
-                Assert.Equal(Tool.CLIENT_CANCONTORL, request[Tool.KEY_CLIENTDM]);
+                Assert.Equal(Tool.CLIENT_CANCONTROL, request[Tool.KEY_CLIENTDM]);
                 Assert.Equal("2", request[Tool.KEY_CONTROL]);
-                Assert.Equal("tester", request[Tool.KEY_FORM]);
+                Assert.Equal("tester", request[Tool.KEY_FROM]);
                 socket.ReceiveTimeout = 500;
                 Assert.Throws<TimeoutException>(() => IMUdpReceive.ReceiveVarData2Map(socket));
                 socket.Close();

@@ -70,8 +70,8 @@ namespace TaxIM.SocketTools
 				source.Add(Tool.KEY_MSG, "");
 				source.Add(Tool.KEY_CONTROL, "2");
 				source.Add(Tool.KEY_TO, username);
-				source.Add(Tool.KEY_FORM, Tool.localUser.username);
-				source.Add(Tool.KEY_CLIENTDM, Tool.CLIENT_CANCONTORL);
+				source.Add(Tool.KEY_FROM, Tool.localUser.username);
+				source.Add(Tool.KEY_CLIENTDM, Tool.CLIENT_CANCONTROL);
 				SendBean bean = new SendBean(source, IMUdpTools.getServerSocket, Tool.WJCS);
 				new IMUdpSend(bean);
 			}

@@ -26,7 +26,7 @@ namespace TaxIM.SocketTools
 		private static void allot(Hashtable map)
 		{
 			string msg = (string) map[Tool.KEY_MSG];
-			string from = (string) map[Tool.KEY_FORM];
+			string from = (string) map[Tool.KEY_FROM];
 			if (Tool.HEARTBEAT.Equals(map["dm"]))
 			{
 				showOnline(msg);
@@ -34,7 +34,7 @@ namespace TaxIM.SocketTools
 			}
 			switch ((string) map[Tool.KEY_CLIENTDM])
 			{
-				case Tool.CLIENT_CANCONTORL:
+				case Tool.CLIENT_CANCONTROL:
 					MessageBox.Show(string.Format("用户 {0} 请求远程协助。", from), "远程协助");
 					break;
 				case Tool.CLIENT_MESSAGE:

@@ -20,7 +20,7 @@ namespace TaxIM.Tools
         public const string KEY_MSG = "msg";
         public const string KEY_CONTROL = "control";
         public const string KEY_TO = "to";
-        public const string KEY_FORM = "form";
+        public const string KEY_FROM = "from";
         public const string KEY_CLIENTDM = "clientdm";
         public const string KEY_IP = "ip";
         public const string KEY_PORT = "port";
@@ -37,7 +37,7 @@ namespace TaxIM.Tools
         public const string WJCS = "02";
 
         //客户端代码 (KEY_CLIENTDM)
-        public const string CLIENT_CANCONTORL = "canControl";
+        public const string CLIENT_CANCONTROL = "canControl";
         public const string CLIENT_CANCELIMG = "cancelImg";
         public const string CLIENT_MESSAGE = "message";
         public const string CLIENT_SENDFILE = "sendFile";

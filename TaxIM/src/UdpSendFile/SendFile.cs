@@ -272,7 +272,7 @@ namespace TaxIM.UdpSendFile
             thisH.Add(Tool.KEY_MSG, SendFileManager.UUID);
             thisH.Add(Tool.KEY_CONTROL, SendFileManager.Control);
             thisH.Add(Tool.KEY_TO, SendFileManager.UserName);
-            thisH.Add(Tool.KEY_FORM, Tool.localUser.username);
+            thisH.Add(Tool.KEY_FROM, Tool.localUser.username);
             thisH.Add(Tool.KEY_CLIENTDM, Tool.CLIENT_CANCELIMG);
             SendBean thisSendBean = new SendBean(thisH, IMUdpTools.getServerSocket, Tool.WJCS);
             IMUdpSend thisSend = new IMUdpSend(thisSendBean);
