@@ -114,8 +114,8 @@ namespace TaxIM.SocketTools
 
 		private void WaitResult(object o)
 		{
-			// Waits 60 s (0xea60 ms) on a pool thread before checking isResult.
-			Thread.Sleep(0xea60);
+			// Waits 60 s on a pool thread before checking isResult.
+			Thread.Sleep(60000);
 			if (!this.isResult)
 			{
 				MessageBox.Show("当前客服繁忙，您可以通过在线留言的方式将问题反馈给我们。");

@@ -20,7 +20,7 @@ namespace TaxIM.SocketTools
 		}
 
 		/// <summary>
-		/// Blocks for one datagram of up to 0x32000 bytes (200 KiB) on the bean's socket. remoteEP
+		/// Blocks for one datagram of up to 204800 bytes (200 KiB) on the bean's socket. remoteEP
 		/// is overwritten with the sender, and errors are caught.
 		/// </summary>
 		public void listening(object o)
@@ -30,7 +30,7 @@ namespace TaxIM.SocketTools
 			{
 				IPEndPoint endpoint = new IPEndPoint(Tool.getIpFromDns(Tool.serverImageIp), Tool.serverImagePort);
 				EndPoint remoteEP = endpoint;
-				byte[] buffer = new byte[0x32000];
+				byte[] buffer = new byte[204800];
 				int count = state.socket.ReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref remoteEP);
 				if (count > 0)
 				{

@@ -18,7 +18,7 @@ namespace TaxIM.SocketTools
 		}
 
 		/// <summary>
-		/// Sends a presence packet (code "01") every 20 s (0x4e20 ms) until the thread is aborted.
+		/// Sends a presence packet (code "01") every 20 s until the thread is aborted.
 		/// </summary>
 		private void heartBeat()
 		{
@@ -29,19 +29,19 @@ namespace TaxIM.SocketTools
 				source.Add(Tool.KEY_IP, Tool.localUser.ipAddress);
 				source.Add(Tool.KEY_PORT, Tool.localUser.listenerPort);
 				source.Add(Tool.KEY_VTYPE, Tool.vtype);
-				SendBean bean = new SendBean(source, IMUdpTools.getServerSocket, "01");
+				SendBean bean = new SendBean(source, IMUdpTools.getServerSocket, Tool.HEARTBEAT);
 				new IMUdpSend(bean);
-				Thread.Sleep(0x4e20);
+				Thread.Sleep(20000);
 			}
 		}
 
 		private void listening()
 		{
 			Socket serverSocket = IMUdpTools.SocketServerBind();
-			// Receives time out after 60 s (0xea60 ms). A TimeoutException from ReceiveVarData2Map
+			// Receives time out after 60 s. A TimeoutException from ReceiveVarData2Map
 			// triggers the offline exit. A SocketException is ignored and the loop keeps
 			// listening.
-			serverSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 0xea60);
+			serverSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 60000);
 			while (true)
 			{
 				if (serverSocket.IsBound)
@@ -63,7 +63,7 @@ namespace TaxIM.SocketTools
 				{
 					// An unbound socket is replaced and gets the same 60 s timeout.
 					serverSocket = IMUdpTools.SocketServerBind();
-					serverSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 0xea60);
+					serverSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 60000);
 				}
 			}
 		}
