@@ -165,8 +165,8 @@ namespace TaxIM.UdpSendFile
                                 {
                                     total = receiveFileManager.Length;
                                 }
-                                int zhbl = (int)(total * 100 / receiveFileManager.Length);
-                                receiveFileManager.CHAT.eventScrollHandle(receiveFileManager.UUID, zhbl);
+                                int percent = (int)(total * 100 / receiveFileManager.Length);
+                                receiveFileManager.CHAT.eventScrollHandle(receiveFileManager.UUID, percent);
                                 //给收到的字节回执
                                 byte[] remarkHeaderByteMessage = packetHeader(receiveFileManager.UUID, Tool.ToSender, receivePacketNumber);
                                 string finishMessage = "finish";

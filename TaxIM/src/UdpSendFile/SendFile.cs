@@ -105,7 +105,7 @@ namespace TaxIM.UdpSendFile
             string byteRemark = Encoding.UTF8.GetString(receiveByte, 0, receiveByteLength);
             string UUID = byteRemark.Substring(0, Tool.UUIDLength);
             string jy = byteRemark.Substring(Tool.UUIDLength, Tool.JYByteLength);
-            long syjdt = 0;
+            long sentLength = 0;
             if (UUID.Equals(uuid) && jy.Equals(Tool.ToSenderJY))
             {
                 //启动回执接收线程
@@ -120,9 +120,9 @@ namespace TaxIM.UdpSendFile
                     byte[] packetByte = packetHeader(uuid, Tool.ToReceiver, i + "");
                     byte[] sendByte = packetStream(packetByte, readFileObject.Buffer);
                     socket.SendTo(sendByte, 0, sendByte.Length, SocketFlags.None, point);
-                    syjdt += readFileObject.Buffer.Length;
-                    int zhbl = (int)(syjdt * 100 / SendFileManager.Length);
-                    SendFileManager.chat.eventScrollHandle(uuid, zhbl);
+                    sentLength += readFileObject.Buffer.Length;
+                    int percent = (int)(sentLength * 100 / SendFileManager.Length);
+                    SendFileManager.chat.eventScrollHandle(uuid, percent);
                     if (i % 100 == 0 && i != 0)
                     {
                         for (int j = 0; j < 2; j++)
