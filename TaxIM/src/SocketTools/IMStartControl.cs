@@ -94,10 +94,7 @@ namespace TaxIM.SocketTools
 				}
 				for (int i = 0; i < box.Items.Count; i++)
 				{
-					IMListBoxItem item = box.Items[i];
-					IMUserItem item2 = item.getItem();
-					string username = item2.username;
-					this.SendMsg(username);
+					this.SendMsg(box.Items[i].getItem().username);
 				}
 				IMRandomControl randomControl = IMRandomControl.getInstance;
 				// Only the static reference is cleared. This object still runs WaitResult, and

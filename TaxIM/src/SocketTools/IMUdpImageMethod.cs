@@ -67,11 +67,8 @@ namespace TaxIM.SocketTools
 				string s = reader.ReadToEnd();
 				reader.Close();
 				stream.Close();
-				string str3 = "";
-				str3 = s;
 				// Every datagram sent here ends with a carriage return.
-				str3 = str3 + "\r";
-				byte[] bytes = Encoding.UTF8.GetBytes(str3);
+				byte[] bytes = Encoding.UTF8.GetBytes(s + "\r");
 				socket.SendTo(bytes, bytes.Length, SocketFlags.None, remoteEP);
 			}
 			catch (Exception exception)

@@ -68,8 +68,6 @@ namespace TaxIM.UdpSendFile
                             byte[] receiveByte2 = new byte[receiveByteLength];
                             Array.Copy(receiveByte1, 0, receiveByte2, 0, receiveByteLength);
                             string byteRemark2 = Encoding.UTF8.GetString(receiveByte1, 0, receiveByteLength);
-                            string UUID2 = byteRemark2.Substring(0, Tool.UUIDLength);
-                            string jy2 = byteRemark2.Substring(Tool.UUIDLength, Tool.JYByteLength);
                             string packetNumber = int.Parse(byteRemark2.Substring(Tool.UUIDLength + Tool.JYByteLength, Tool.ReceiveInterval)).ToString();
                             string finishRemark = byteRemark2.Substring(Tool.MinWidthDto, byteRemark2.Length - Tool.MinWidthDto).Replace("\0", "").Trim();
                             if (finishRemark.Equals("sendfinish"))
@@ -244,8 +242,6 @@ namespace TaxIM.UdpSendFile
                         byte[] receiveByte2 = new byte[receiveByteLength];
                         Array.Copy(receiveByte1, 0, receiveByte2, 0, receiveByteLength);
                         string byteRemark2 = Encoding.UTF8.GetString(receiveByte1, 0, receiveByteLength);
-                        string UUID2 = byteRemark2.Substring(0, Tool.UUIDLength);
-                        string jy2 = byteRemark2.Substring(Tool.UUIDLength, Tool.JYByteLength);
                         string packetNumber = int.Parse(byteRemark2.Substring(Tool.UUIDLength + Tool.JYByteLength, Tool.ReceiveInterval)).ToString();
                         string finishRemark = byteRemark2.Substring(Tool.MinWidthDto, byteRemark2.Length - Tool.MinWidthDto);
                         if (finishRemark.Equals("sendfinish"))
@@ -296,7 +292,6 @@ namespace TaxIM.UdpSendFile
         /// <returns></returns>
         private byte[] packetHeader(String uuid, String dm, String packetNumber)
         {
-            byte[] packetminByte = new byte[Tool.MinWidthDto];
             if (packetNumber.Length < Tool.ReceiveInterval)
             {
                 int length = packetNumber.Length;
@@ -305,9 +300,7 @@ namespace TaxIM.UdpSendFile
                     packetNumber = "0" + packetNumber;
                 }
             }
-            String packetMinData = uuid + dm + packetNumber;
-            packetminByte = Encoding.UTF8.GetBytes(packetMinData);
-            return packetminByte;
+            return Encoding.UTF8.GetBytes(uuid + dm + packetNumber);
         }
 
         /// <summary>

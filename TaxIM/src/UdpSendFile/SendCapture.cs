@@ -240,7 +240,6 @@ namespace TaxIM.UdpSendFile
         /// <returns></returns>
         private byte[] packetHeader(String uuid, String dm, String packetNumber)
         {
-            byte[] packetminByte = new byte[Tool.MinWidthDto];
             if (packetNumber.Length < Tool.ReceiveInterval)
             {
                 int length = packetNumber.Length;
@@ -249,9 +248,7 @@ namespace TaxIM.UdpSendFile
                     packetNumber = "0" + packetNumber;
                 }
             }
-            String packetMinData = uuid + dm + packetNumber;
-            packetminByte = Encoding.UTF8.GetBytes(packetMinData);
-            return packetminByte;
+            return Encoding.UTF8.GetBytes(uuid + dm + packetNumber);
         }
 
         /// <summary>

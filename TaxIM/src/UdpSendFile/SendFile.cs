@@ -248,7 +248,6 @@ namespace TaxIM.UdpSendFile
         /// <returns></returns>
         private byte[] packetHeader(String uuid, String dm, String packetNumber)
         {
-            byte[] packetminByte = new byte[Tool.MinWidthDto];
             if (packetNumber.Length < Tool.ReceiveInterval)
             {
                 int length = packetNumber.Length;
@@ -257,9 +256,7 @@ namespace TaxIM.UdpSendFile
                     packetNumber = "0" + packetNumber;
                 }
             }
-            String packetMinData = uuid + dm + packetNumber;
-            packetminByte = Encoding.UTF8.GetBytes(packetMinData);
-            return packetminByte;
+            return Encoding.UTF8.GetBytes(uuid + dm + packetNumber);
         }
 
         /// <summary>
@@ -275,7 +272,7 @@ namespace TaxIM.UdpSendFile
             thisH.Add(Tool.KEY_FROM, Tool.localUser.username);
             thisH.Add(Tool.KEY_CLIENTDM, Tool.CLIENT_CANCELIMG);
             SendBean thisSendBean = new SendBean(thisH, IMUdpTools.getServerSocket, Tool.WJCS);
-            IMUdpSend thisSend = new IMUdpSend(thisSendBean);
+            new IMUdpSend(thisSendBean);
             SendFileManager.chat.eventImageCancel(_sendFileManager.UUID, "canel", null);
         }
 
