@@ -45,10 +45,10 @@ namespace ZalvaTix
         {
             //This call is required by the Designer.
             InitializeComponent();
-            this.BeforeInstall += new System.Configuration.Install.InstallEventHandler(this.InstallerTest_BeforeInstall);
+            this.BeforeInstall += new System.Configuration.Install.InstallEventHandler(this.ZalnerexInstaller_BeforeInstall);
         }
 
-        private void InstallerTest_BeforeInstall(object sender, System.Configuration.Install.InstallEventArgs e)
+        private void ZalnerexInstaller_BeforeInstall(object sender, System.Configuration.Install.InstallEventArgs e)
         {
             // The message box is modal, so installation waits until the user closes it.
             System.Windows.Forms.MessageBox.Show("安装过程中可能会注册控件和修改系统注册表，若有杀毒软件或其它安全产品发出提示时，请您选择“设置信任”，或选择“允许操作”、“解除阻止”等类似操作以允许安装程序继续运行。",
