@@ -52,7 +52,7 @@ namespace TaxIM.UdpSendFile
 
 
         /// <summary>
-        /// 文件发送端使用的socket
+        /// 文件接收端使用的socket
         /// </summary>
         public Socket findSocket
         {

@@ -64,7 +64,7 @@ namespace TaxIM.UdpSendFile
         }
 
         /// <summary>
-        /// 开始发送文件，如果CanSave返回true则发送，false则提示错误信息
+        /// 开始发送文件，如果CanSend返回true则发送，false则提示错误信息
         /// </summary>
         public void StartSendFile()
         {
@@ -142,17 +142,17 @@ namespace TaxIM.UdpSendFile
                 string sendmessage = "sendfinish";
                 byte[] sendbytes = Encoding.UTF8.GetBytes(sendmessage);
                 byte[] sendheaderbytes = packetHeader(uuid, Tool.ToReceiver, "");
-                byte[] sendpocket = new byte[sendbytes.Length + Tool.UUIDLength + Tool.JYByteLength + Tool.ReceiveInterval];
-                Array.Copy(sendheaderbytes, 0, sendpocket, 0, Tool.MinWidthDto);
-                Array.Copy(sendbytes, 0, sendpocket, Tool.MinWidthDto, sendbytes.Length);
-                socket.SendTo(sendpocket, 0, sendpocket.Length, SocketFlags.None, point);
+                byte[] sendpacket = new byte[sendbytes.Length + Tool.UUIDLength + Tool.JYByteLength + Tool.ReceiveInterval];
+                Array.Copy(sendheaderbytes, 0, sendpacket, 0, Tool.MinWidthDto);
+                Array.Copy(sendbytes, 0, sendpacket, Tool.MinWidthDto, sendbytes.Length);
+                socket.SendTo(sendpacket, 0, sendpacket.Length, SocketFlags.None, point);
             }
         }
 
         /// <summary>
         /// 重发文件
         /// </summary>
-        /// <param name="?"></param>
+        /// <param name="o"></param>
         private void reSendFile(Object o)
         {
             string[] reList = o as String[];
@@ -218,7 +218,7 @@ namespace TaxIM.UdpSendFile
         }
 
         /// <summary>
-        /// 拼接数据裤
+        /// 拼接数据包
         /// </summary>
         /// <param name="headByte"></param>
         /// <param name="streamByte"></param>
